@@ -6,7 +6,7 @@
 // as times.
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using System.Xml;
 
@@ -46,18 +46,7 @@ namespace System.Diagnostics.Eventing.Reader
             _query = query;
             var document = new XmlDocument();
             document.Load(query.Path);
-            _events = Elements(document.DocumentElement).GetEnumerator();
-        }
-
-        private static IEnumerable<XmlElement> Elements(XmlElement root)
-        {
-            foreach (var node in root.ChildNodes)
-            {
-                if (node is XmlElement element && element.LocalName == "Event")
-                {
-                    yield return element;
-                }
-            }
+            _events = document.DocumentElement.ChildNodes.OfType<XmlElement>().Where(e => e.LocalName == "Event").GetEnumerator();
         }
 
         /// <summary>
