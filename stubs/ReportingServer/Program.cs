@@ -26,14 +26,14 @@ namespace ReportingServer
             Thread.Sleep(Timeout.Infinite);
         }
 
-        public static HttpListener Start(string prefix)
+        public static void Start(string prefix)
         {
             var listener = new HttpListener();
             listener.Prefixes.Add(prefix);
             listener.Start();
             new Thread(() =>
             {
-                while (listener.IsListening)
+                while (true)
                 {
                     try
                     {
@@ -42,12 +42,8 @@ namespace ReportingServer
                     catch (HttpListenerException)
                     {
                     }
-                    catch (ObjectDisposedException)
-                    {
-                    }
                 }
             }) { IsBackground = true }.Start();
-            return listener;
         }
 
         private static void Handle(HttpListenerContext context)

@@ -23,6 +23,7 @@ namespace AMUsageReporter.Tests
         private const string Pc2 = "1a2b3c4d-5e6f-4a8b-9c0d-1e2f3a4b5c6d";
         private const string Collection = "c4a7e2d9-1b3f-4c6a-8e5d-7f9b0a2c4e61";
         private const string LastProcessedTime = "UsageReportingLastProcessedTime";
+        private const string KeyPath = @"SOFTWARE\Automation Machine";
         private static readonly string Root = Path.Combine(Path.GetTempPath(), "usage-reporter-tests-" + Guid.NewGuid().ToString("N"));
         private static readonly string EnvironmentId = Guid.NewGuid().ToString();
         private static readonly string Server;
@@ -43,7 +44,7 @@ namespace AMUsageReporter.Tests
 
         public ProgramTests()
         {
-            using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Automation Machine"))
+            using (var key = Registry.LocalMachine.CreateSubKey(KeyPath))
             {
                 key.SetValue("AMEnvironment", EnvironmentId);
                 key.SetValue("AMLocalPath", Root);
@@ -57,7 +58,7 @@ namespace AMUsageReporter.Tests
         /// </summary>
         private static object Value(string name, string value = null)
         {
-            using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Automation Machine"))
+            using (var key = Registry.LocalMachine.CreateSubKey(KeyPath))
             {
                 if (value != null)
                 {
