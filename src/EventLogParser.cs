@@ -14,8 +14,7 @@ namespace AMUsageReporter
     {
         public static List<SessionRecord> ParseEventLog(IEnumerable<EventLogRecord> collection)
         {
-            // Open sessions keyed by TSId. A second 7001 for a TSId that is still open makes Add
-            // throw.
+            // Open sessions keyed by TSId. A second 7001 for a TSId that is still open replaces it.
             var sessions = new Dictionary<string, SessionRecord>();
             var sessionCollection = new List<SessionRecord>();
 
@@ -34,9 +33,8 @@ namespace AMUsageReporter
 
                     sessionRecord.LogonTimeStamp = logonDateTime.Ticks;
                     sessionRecord.UserSid = userSid;
-                    // Throws ArgumentException if this TSId already has an open session, which
-                    // stops the whole parse.
-                    sessions.Add(tsId, sessionRecord);
+                    // An earlier open session on this TSId missed its logoff and is dropped.
+                    sessions[tsId] = sessionRecord;
                 }
                 if (record.Id == 7002)
                 {

@@ -42,8 +42,7 @@ namespace AMUsageReporter
         private static Guid _computerId;
 
         /// <summary>
-        /// Exceptions are written to stderr and not rethrown, so the process exit code does not
-        /// show a failure.
+        /// Exceptions are written to stderr and not rethrown; the exit code 1 shows the failure.
         /// </summary>
         public static void Main(string[] args)
         {
@@ -69,6 +68,7 @@ namespace AMUsageReporter
             {
                 AmConsole.WriteError(e.Message);
                 AmConsole.WriteError(e.StackTrace);
+                System.Environment.ExitCode = 1;
             }
         }
 
@@ -169,7 +169,7 @@ namespace AMUsageReporter
 
             Console.WriteLine("{0} records", reportData.Count);
 
-            if (!arguments.ListOnly)
+            if (arguments.ListOnly)
             {
                 foreach (var reportItem in reportData)
                 {
@@ -178,6 +178,7 @@ namespace AMUsageReporter
                 }
 
                 reportData.ForEach(l => l.ToList().ForEach(r => Console.Write(r.Key + ":" + r.Value + ";")));
+                return;
             }
 
             string server = !string.IsNullOrEmpty(arguments.Server) ? arguments.Server : AmRegistry.GetServiceBaseAddress();
@@ -188,7 +189,7 @@ namespace AMUsageReporter
                 SendUsageDataAsync(reportData, server).Wait();
                 SetLastProcessedTime(processedTimestamp);
             }
-            catch (Exception e)
+            catch (AggregateException e)
             {
                 // Wait wraps failures in AggregateException, so the inner exception is rethrown to
                 // surface the real error.

@@ -11,10 +11,9 @@ namespace AMUsageReporter
         public bool IgnoreTimestamp { get; set; }
 
         /// <summary>
-        /// This switch defaults to true. The per-record dump below runs only when ListOnly is
-        /// false, and sending happens either way.
+        /// When set, every record is printed and nothing is sent.
         /// </summary>
-        [SwitchArgument('l', "listonly", true, Description = "Set whether or not to only list the logon and logoff information without sending the data to the server")]
+        [SwitchArgument('l', "listonly", false, Description = "Set whether or not to only list the logon and logoff information without sending the data to the server")]
         public bool ListOnly { get; set; }
 
         [ValueArgument(typeof(string), 's', "server", Description = "Server address to report to, if not specified the value will be retrieved from registry")]

@@ -22,7 +22,10 @@ namespace AMUsageReporter.Utilities
         /// </summary>
         private static RegistryKey OpenLocalAutomationMachineRegistryKey(bool writable)
         {
-            return OpenLocalSoftwareRegistryKey().OpenSubKey(AutomationMachineSubKey, writable);
+            using (var softwareKey = OpenLocalSoftwareRegistryKey())
+            {
+                return softwareKey.OpenSubKey(AutomationMachineSubKey, writable);
+            }
         }
 
         private static object GetValue(string name)

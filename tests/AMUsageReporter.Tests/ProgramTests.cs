@@ -164,6 +164,7 @@ namespace AMUsageReporter.Tests
             var (output, _) = Run("-i", "-l", "-p", Log(Session("05T08:00", "05T12:00")), "-c", "PC-01");
 
             Assert.Contains(string.Format("UserSid:{0};UserName:{0};LogonTimeStamp:{1};LogoffTimeStamp:{2};ComputerID:{3};ComputerName:PC-01;EnvironmentId:{4};CollectionId:{5};" + Environment.NewLine, UserA, Ticks("05T08:00"), Ticks("05T12:00"), Pc1, EnvironmentId, Collection), output);
+            Assert.DoesNotContain("sendsession", output);
         }
 
         [Fact]
@@ -230,12 +231,13 @@ namespace AMUsageReporter.Tests
         }
 
         [Fact]
-        public void SecondLogonOnAnOpenSessionStopsTheParse()
+        public void SecondLogonOnAnOpenSessionReplacesIt()
         {
-            var (output, error) = Run("-i", "-p", Log(Event(7001, "05T08:00"), Event(7001, "05T09:00", "1", UserB)), "-c", "PC-01");
+            var (output, error) = Run("-i", "-p", Log(Event(7001, "05T08:00"), Event(7001, "05T09:00", "1", UserB), Event(7002, "05T10:00", "1", UserB)), "-c", "PC-01");
 
-            Assert.Contains("same key", error);
-            Assert.DoesNotContain("sendsession", output);
+            Assert.Equal("", error);
+            Assert.Contains("sendsession: 1 records", output);
+            Assert.Contains(Received(UserB, "05T09:00", "05T10:00"), output);
         }
     }
 }
